@@ -1,9 +1,39 @@
 using UnityEngine;
 using System.Linq;
 using Photon.Pun;
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
 
 namespace SayoNui
 {
+    [BepInPlugin(GUID, "SayoNui", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string GUID = "CyviNo.SayoNui";
+
+        internal static ManualLogSource Log = null!;
+        internal static SayoNuiConfig BoundConfig = null!;
+
+        private void Awake()
+        {
+            Log = Logger;
+            BoundConfig = new SayoNuiConfig(Config);
+
+            new Harmony(GUID).PatchAll(typeof(Plugin).Assembly);
+            FileLoader.OnModelLoaded += Patch_Item.ApplyAllModels;
+
+            // モードが変更されたら現在のアセットを破棄して新しいモードを読み込む
+            BoundConfig.mode.SettingChanged += (_, _) =>
+            {
+                FileLoader.UnloadCurrentAssets();
+                StartCoroutine(FileLoader.Load(BoundConfig.mode.Value));
+            };
+
+            StartCoroutine(FileLoader.Load(BoundConfig.mode.Value));
+        }
+    }
+
     public class ExVoice
     {
         public required string filename { get; set; }
