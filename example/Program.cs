@@ -28,11 +28,14 @@ foreach (var mode in args.Skip(1).Prepend(null))
 		plugin.Config["General", "Mode"].BoxedValue = mode;
 		Host.RunFrames();
 	}
+	var item = bingBong.GetComponent<Item>()!;
+	Console.WriteLine($"Bing Bong: own renderer {(item.mainRenderer!.enabled ? "shown" : "hidden")}, icon {item.icon?.name ?? "the game's"}, " +
+		$"model {(bingBong.transform.childCount > 0 ? bingBong.transform.GetChild(0).name : "the game's")}");
 	for (var i = 0; i < 3; i++)
 	{
 		var (subtitle, clip, squish) = Host.Ask(bingBong, i);
 		Console.WriteLine($"Ask {i + 1}: subtitle \"{subtitle}\", clip {clip?.name} ({clip?.length:F2} s)" +
-			(squish != null ? $", model {bingBong.transform.GetChild(0).name} squished to x{squish:F2}" : ", no model"));
+			(squish != null ? $", model squished to x{squish:F2}" : ""));
 	}
 }
 return 0;
