@@ -35,16 +35,19 @@ public class AskTests : PluginTest
 		Assert.InRange((int)PhotonNetwork.CurrentRoom!.CustomProperties["RandomNumber"]!, 0, 999);
 	}
 
-	[Fact]
-	public void SpammingAsk_SquishesAndPlaysNothing()
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void SpammingOrUnheldAsk_PlaysNothing(bool held)
 	{
 		Start();
+		if (!held) BingBong.GetComponent<Item>()!.holderCharacter = null;
 
-		var (subtitle, clip, squish) = Host.Ask(BingBong, 0, spamming: true);
+		var (subtitle, clip, squish) = Host.Ask(BingBong, 0, spamming: held);
 
 		Assert.Null(subtitle);
 		Assert.Null(clip);
-		Assert.True(squish < 0.7f);
+		Assert.Equal(held, squish < 0.7f);
 	}
 
 	[Theory]
