@@ -203,7 +203,7 @@ namespace UnityEngine
 	/// <summary>The stand-in reads its files at once, so every operation is done when it is returned.</summary>
 	public class AsyncOperation
 	{
-		public bool isDone { get; internal set; } = true;
+		public bool isDone => true;
 	}
 
 	public struct Vector3(float x, float y, float z)
