@@ -26,6 +26,7 @@ public class AssetTests : PluginTest
 	[Theory]
 	[InlineData(null)]
 	[InlineData("[]")]
+	[InlineData("""[{"filename":"gone.wav",""")]
 	[InlineData("""[{"filename":"gone.wav","subtitle":"ex gone"}]""")]
 	public void SayoEx_WithoutAReadableExLine_FailsAndLeavesTheGameVoice(string? voicelist)
 	{

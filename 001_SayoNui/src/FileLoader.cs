@@ -254,7 +254,15 @@ namespace SayoNui
             }
 
             var json = File.ReadAllText(exVoiceJsonPath);
-            var voices = JsonConvert.DeserializeObject<List<ExVoice>>(json);
+            List<ExVoice>? voices = null;
+            try
+            {
+                voices = JsonConvert.DeserializeObject<List<ExVoice>>(json);
+            }
+            catch (JsonException)
+            {
+                // 壊れたJSONは下の null と同じく「内容が壊れています」として扱う
+            }
 
             if (voices == null || voices.Count == 0)
             {
