@@ -102,7 +102,7 @@ namespace SayoNui
 
             Patch_Item.RestoreAllModels(Patch_Item.ItemModelManagerDict);
 
-            // carentBundleがあれば破棄してリストをクリア
+            // CurrentBundleがあれば破棄してリストをクリア
             if (CurrentBundle != null)
             {
                 // Unload(true) also unloads objects already taken from the bundle. The standard
@@ -123,10 +123,10 @@ namespace SayoNui
 
             // Ex voices were created at runtime and are not part of the bundle, so their clips and
             // VoiceData are destroyed one by one.
-            foreach (var clip in ExVoiceDataList)
+            foreach (var voiceData in ExVoiceDataList)
             {
-                UnityEngine.Object.Destroy(clip.audioClip);
-                UnityEngine.Object.Destroy(clip);
+                UnityEngine.Object.Destroy(voiceData.audioClip);
+                UnityEngine.Object.Destroy(voiceData);
             }
 
             ExVoiceDataList.Clear();

@@ -99,7 +99,7 @@ namespace SayoNui
 				if (Patch_Item.ItemModelManagerDict.TryGetValue(___item, out var itemModelManager))
 				{
 					// squishScale のコルーチンをこのオブジェクト上で開始する
-					// (itemModelManager.CustomModel は GameObject のインスタンスなので、
+					// (itemModelManager.CustomModelInstance は GameObject のインスタンスなので、
 					//  そこからコンポーネントを取り出す)
 					__instance.StartCoroutine(
 						SquishRoutine(
