@@ -43,21 +43,13 @@ namespace SayoNui
             // Other modes return the StandardVoiceDataList instance itself.
             get
             {
-                var mode = Plugin.BoundConfig.mode.Value;
-
-                List<VoiceData> combinedList;
-
-                if (mode == "SayoEx")
+                if (Plugin.BoundConfig.mode.Value == "SayoEx")
                 {
                     // 標準モードと Exモードを結合
-                    combinedList = StandardVoiceDataList.Concat(ExVoiceDataList).ToList();
-                }
-                else
-                {
-                    combinedList = StandardVoiceDataList;
+                    return StandardVoiceDataList.Concat(ExVoiceDataList).ToList();
                 }
 
-                return combinedList;
+                return StandardVoiceDataList;
             }
         }
 
